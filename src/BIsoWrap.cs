@@ -10,6 +10,8 @@ namespace CaltaTro
 	public class BIsoWrap: IDisposable
 	{
 		readonly IntPtr _isoObj;
+		char _fieldSeparator = '\x1E';
+		char _recordSeparator = '\x1D';
 
 		/// <summary>
 		/// All imports use the Cdecl convention and load the library from a relative "dlls" folder,
@@ -116,7 +118,17 @@ namespace CaltaTro
 
 		internal void SetSeparator(char fieldSeparator, char recordSeparator)
 		{
+			_fieldSeparator = fieldSeparator;
+			_recordSeparator = recordSeparator;
 			BISO_SetSeparator(_isoObj, fieldSeparator, recordSeparator);
+		}
+
+		/// <summary>
+		/// Gives another native object the separators of this one.
+		/// </summary>
+		internal void CopySeparatorsTo(BIsoWrap other)
+		{
+			other.SetSeparator(_fieldSeparator, _recordSeparator);
 		}
 
 		/// <summary>

@@ -51,8 +51,9 @@ namespace CaltaTro
 
 		static Exception GenerateException(int recordNumber, Exception exception)
 		{
-			// The record number is placed before the inner message in the new exception text.
-			return new Exception("Запись № " + recordNumber + " " + exception.Message);
+			// The record number is placed before the inner message, and the exception itself is kept
+			// as the inner exception.
+			return new Exception("Запись № " + recordNumber + " " + exception.Message, exception);
 		}
 
 		public void SaveOnly(string filename, IList<int> recordNumbers, Action<int> notifyProgress)
@@ -86,7 +87,9 @@ namespace CaltaTro
 					File.Move(filename, oldFilename);
 					File.Move(tempFilename, filename);
 					File.Delete(oldFilename);
-					_isoObj = new BIsoWrap(filename);
+					var isoObj = new BIsoWrap(filename);
+					_isoObj.CopySeparatorsTo(isoObj);
+					_isoObj = isoObj;
 					// Pending edits are dropped; the next Records call rebuilds the view from the
 					// newly written file.
 					_records = null;

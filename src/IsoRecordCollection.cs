@@ -203,6 +203,7 @@ namespace CaltaTro
 		{
 			using (var isoWrap = new BIsoWrap())
 			{
+				_isoObj.CopySeparatorsTo(isoWrap);
 				record.Validate();
 				foreach (var field in record.Fields) isoWrap.AddField(field.Name, field.Value);
 				return isoWrap.GetIsoBuffer();
