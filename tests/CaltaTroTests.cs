@@ -19,7 +19,7 @@ namespace CaltaTro.Tests
 			return file;
 		}
 
-		IsoRecord[] Load(string path)
+		static IsoRecord[] Load(string path)
 		{
 			using (var file = IsoFile.Load(path)) return file.Records.ToArray();
 		}

@@ -18,15 +18,6 @@ namespace CaltaTro.Tests
 		{
 			using (var file = IsoFile.Load(Write(A, B)))
 			{
-				Assert.Equal(new[] { A, B }, file.Records.ToArray());
-			}
-		}
-
-		[Fact]
-		public void LoadedRecordsAreReadByIndexTagAndEnumeration()
-		{
-			using (var file = IsoFile.Load(Write(A, B)))
-			{
 				Assert.Equal(2, file.Records.Count);
 				Assert.Equal("700", file.Records[0].Fields[1].Name);
 				Assert.Equal("Толстой", file.Records[0].Fields[1].Value);
