@@ -209,9 +209,13 @@ void BISO_SetCurRecord(Iso *iso, int number)
 	const char *record = iso->data + iso->starts[number];
 	int length = (int) (iso->starts[number + 1] - iso->starts[number]);
 	if (record[length - 1] == iso->recordSeparator) length--;
-	int base = length < 24 ? -1 : ReadNumber(record + 12, 5);
-	int lengthWidth = length < 24 ? -1 : ReadNumber(record + 20, 1);
-	int startWidth = length < 24 ? -1 : ReadNumber(record + 21, 1);
+	int base = 0, lengthWidth = 0, startWidth = 0;
+	if (length >= 24)
+	{
+		base = ReadNumber(record + 12, 5);
+		lengthWidth = ReadNumber(record + 20, 1);
+		startWidth = ReadNumber(record + 21, 1);
+	}
 	if (base <= 24 || base > length || lengthWidth <= 0 || startWidth <= 0)
 	{
 		SetError(iso, 3, "Record %d has a damaged leader", number);
