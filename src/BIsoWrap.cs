@@ -76,7 +76,7 @@ namespace CaltaTro
 			var result = IntPtr.Zero;
 			BISO_GetFieldText(_isoObj, nIndex, ref result);
 			// A pointer still at IntPtr.Zero yields null, not an empty string.
-			return Marshal.PtrToStringBSTR(result);
+			return result == IntPtr.Zero ? null : Marshal.PtrToStringBSTR(result);
 		}
 
 		public string GetIsoBuffer()

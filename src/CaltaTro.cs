@@ -206,9 +206,9 @@ namespace CaltaTro
         {
             IntPtr ptrText = IntPtr.Zero;
             // The library hands back the text as a BSTR pointer, which is converted to a managed
-            // string here.
+            // string here; a pointer left at zero gives null.
             BIsoWrap.BISO_GetFieldText(isoObj, nIndex, ref ptrText);
-            return Marshal.PtrToStringBSTR(ptrText);
+            return ptrText == IntPtr.Zero ? null : Marshal.PtrToStringBSTR(ptrText);
         }
 
         // Получение кода ошибки

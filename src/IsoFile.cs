@@ -152,6 +152,7 @@ namespace CaltaTro
 		public List<Error> Check(Action<int> notifyProgress)
 		{
 			var errors = new List<Error>();
+			var lastProgress = 0;
 			for (var i = 0; i < Records.Count; i++)
 			{
 				try
@@ -166,6 +167,12 @@ namespace CaltaTro
 				catch (Exception exception)
 				{
 					errors.Add(new Error(i, exception.Message));
+				}
+				var progress = (int) Math.Round((double) i/Records.Count*100);
+				if (progress > lastProgress)
+				{
+					lastProgress = progress;
+					notifyProgress(lastProgress);
 				}
 			}
 			return errors;

@@ -50,8 +50,8 @@ namespace CaltaTro
 
 		public override int GetHashCode()
 		{
-			// Uses the list's reference hash, so equal records can hash differently.
-			return _fields == null ? 0 : _fields.GetHashCode();
+			// Combines the fields' hashes in order, so equal records hash alike.
+			return _fields == null ? 0 : _fields.Aggregate(0, (hash, field) => unchecked(hash*397 ^ (field != null ? field.GetHashCode() : 0)));
 		}
 
 		/// <summary>

@@ -34,6 +34,7 @@ namespace CaltaTro.Tests
 			Assert.Equal(2, file.nFieldCount);
 			Assert.Equal("700", file.get_sFieldName(1));
 			Assert.Equal("Толстой", file.get_sFieldText(1));
+			Assert.Null(file.get_sFieldText(2));
 			Assert.Equal(new[] { new[] { "200", "Война и мир" }, new[] { "700", "Толстой" } }, file.GetCurRecordArrays());
 			Assert.Equal(0, file.nErrorCode);
 			Assert.Equal("", file.sErrorText);

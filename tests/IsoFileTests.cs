@@ -16,7 +16,8 @@ namespace CaltaTro.Tests
 		[Fact]
 		public void RecordsWrittenAndLoadedComeBackTheSame()
 		{
-			using (var file = IsoFile.Load(Write(A, B)))
+			var path = Write(A, B);
+			using (var file = IsoFile.Load(path))
 			{
 				Assert.Equal(2, file.Records.Count);
 				Assert.Equal("700", file.Records[0].Fields[1].Name);
@@ -24,12 +25,14 @@ namespace CaltaTro.Tests
 				Assert.Equal(new[] { "Толстой" }, file.Records[0].Fields["700"]);
 				Assert.Equal(new[] { A, B }, file.Records.Select(r => r));
 				Assert.Equal(1, file.Records.IndexOf(B));
+				Assert.Single(new HashSet<IsoRecord> { file.Records[0], A });
 				Assert.DoesNotContain(X, file.Records);
 				var array = new IsoRecord[3];
 				file.Records.CopyTo(array, 1);
 				Assert.Equal(new[] { null, A, B }, array);
 				Assert.Contains("out of range", Assert.Throws<Exception>(() => file.Records[2]).Message);
 			}
+			using (var native = new BIsoWrap(path)) Assert.Null(native.GetFieldText(0));
 		}
 
 		[Fact]
