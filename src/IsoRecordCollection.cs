@@ -36,11 +36,6 @@ namespace CaltaTro
 			// yet moved.
 			foreach (var key in from i in _insertions.Keys
 			                    where i >= index
-			                    select i
-			                    into l
-			                    orderby l
-			                    select l
-			                    into i
 			                    orderby i descending
 			                    select i) MoveInsertion(key, key+1);
 			_insertions[index] = record;
@@ -73,10 +68,8 @@ namespace CaltaTro
 			// Keys are moved from the lowest up so each key lands on a slot that is already free.
 			foreach (var key in from i in _insertions.Keys
 			                    where i >= index
-			                    select i
-			                    into j
-			                    orderby j
-			                    select j) MoveInsertion(key, key - 1);
+			                    orderby i
+			                    select i) MoveInsertion(key, key - 1);
 		}
 
 		/// <summary>
