@@ -254,9 +254,9 @@ namespace CaltaTro
         {
             get
             {
-                string IsoBuffer;
-                BIsoWrap.BISO_GetIsoBuffer(isoObj, out IsoBuffer);
-                return IsoBuffer;
+                string isoBuffer;
+                BIsoWrap.BISO_GetIsoBuffer(isoObj, out isoBuffer);
+                return isoBuffer;
             }
         }
 
@@ -265,9 +265,9 @@ namespace CaltaTro
         {
             get
             {
-                string OrigIsoBuffer;
-                BIsoWrap.BISO_GetOrigIsoBuffer(isoObj, out OrigIsoBuffer);
-                return OrigIsoBuffer;
+                string origIsoBuffer;
+                BIsoWrap.BISO_GetOrigIsoBuffer(isoObj, out origIsoBuffer);
+                return origIsoBuffer;
             }
         }
 

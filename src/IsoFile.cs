@@ -196,18 +196,18 @@ namespace CaltaTro
 			var lastReport = DateTime.Now;
 			for (int i = 0; i < Records.Count; i++)
 			{
-				var rec = new IsoFileScheme();
+				var scheme = new IsoFileScheme();
 				try
 				{
-					var iso = Records[i];
+					var record = Records[i];
                     // Within one record, a tag seen again is marked multivalued and keeps its
                     // longest value length.
-                    foreach (var field in iso.Fields)
+                    foreach (var field in record.Fields)
                     {
                         var name = field.Name;
                         var size = field.Value.Length;
-                        var f = rec[name];
-                        if (f == null) rec.Add(new IsoFileField(name, false, size));
+                        var f = scheme[name];
+                        if (f == null) scheme.Add(new IsoFileField(name, false, size));
                         else
                         {
                             f.IsMultiValued = true;
@@ -217,7 +217,7 @@ namespace CaltaTro
 						
 					// The per-record results are merged: the flag is sticky and the size keeps its
 					// maximum.
-					foreach (var f in rec)
+					foreach (var f in scheme)
 					{
 						var resF = result[f.Name];
 						if (resF == null) result.Add(f);

@@ -60,17 +60,17 @@ namespace CaltaTro
 		public void Validate()
 		{
 			if (!Fields.Any()) throw new EmptyFieldsException();
-			var array = new List<IsoRecordValidationError>();
+			var errors = new List<IsoRecordValidationError>();
 			for (var i = 0; i < Fields.Count; i++)
 			{
 				var name = Fields[i].Name;
 				var nameErrorType = ValidateFieldName(name);
 				if (nameErrorType != null)
 				{
-					array.Add(new IsoRecordValidationError(i, (IsoRecordValidationErrorType) nameErrorType));
+					errors.Add(new IsoRecordValidationError(i, (IsoRecordValidationErrorType) nameErrorType));
 				}
 			}
-			if (array.Count > 0) throw new IsoRecordValidationFailedException(array);
+			if (errors.Count > 0) throw new IsoRecordValidationFailedException(errors);
 		}
 
 		public static IsoRecordValidationErrorType? ValidateFieldName(string fieldName)
